@@ -113,12 +113,14 @@ public class Menu : MonoBehaviour {
 			// 3.16 s lets the full intro finish before buttons react; the short intro needs 0.75
 			// s.
 			StartCoroutine(OnActivateInterface(3.16f));
+			StartCoroutine(LaunchChooseText(3.16f));
 			bFirstTime = false;
 		}
 		else
 		{
 			ShortIntro();
 			StartCoroutine(OnActivateInterface(0.75f));
+			StartCoroutine(LaunchChooseText(0.75f));
 		}
 		
 		// Socket 0 is the lobby connection used for game info and rankings; duels switch to socket

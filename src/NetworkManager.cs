@@ -33,6 +33,9 @@ public class NetworkManager : MonoBehaviour
     private bool bWaitingForDuel;
     private string sFriendDuelPlayerName;
 
+    // SETTINGS
+    public string sServerAddress = "203.0.113.10";
+
     // INSTANCE VARIABLES
 	private static NetworkManager _instance;
     public static NetworkManager instance
@@ -92,9 +95,9 @@ public class NetworkManager : MonoBehaviour
         // reachable, which is why replies are timed out. A duel value other than 0 or 1 connects
         // nowhere.
         if(duel == 0)
-            hClientSocket.Connect(new IPEndPoint(IPAddress.Parse("203.0.113.10"), 34333));
+            hClientSocket.Connect(new IPEndPoint(IPAddress.Parse(sServerAddress), 34333));
         else if(duel == 1)
-            hClientSocket.Connect(new IPEndPoint(IPAddress.Parse("203.0.113.10"), 34334));
+            hClientSocket.Connect(new IPEndPoint(IPAddress.Parse(sServerAddress), 34334));
 
         // Assign recieve function
         hClientSocket.BeginReceive(hRecieveBuffer, 0, hRecieveBuffer.Length, SocketFlags.None, ReceiveUDPCallback, null);
