@@ -150,6 +150,7 @@ public class JobTests : GameTest
         Assert.Null(GameObject.Find("FacebookBalloon"));
         Assert.Equal(new[] { "Thanks! You've received 500 <color=#96f363>EXP</color>!" }, AlertTexts());
         Assert.Equal(620, PlayerPrefs.GetInt("player_experience"));
+        Assert.Equal(new[] { 1, 0 }, new[] { PlayerPrefs.GetInt("posted_to_facebook"), PlayerPrefs.GetInt("posted_to_twitter") });
         Assert.Equal("level 1", PanelText("PlayerLevelText"));
         Run(0.3f);
         Press("Menu", "OnFacebookButtonPressed");
@@ -180,6 +181,7 @@ public class JobTests : GameTest
         AlertManager.instance.PopAlert("Error", "NEXT", 1, "Menu", "OnDriendDuelPlayerName");
         PopAlert info = Alerts()[0], error = Alerts()[1];
         Assert.False(info.transform.Find("MainGroup/ErrorColorGroup").gameObject.activeSelf);
+        Assert.Equal("OK", info.transform.Find("ButtonGroup/ButtonText").GetComponent<Text>().text);
         Assert.False(error.transform.Find("MainGroup/InfoColorGroup").gameObject.activeSelf);
         Assert.Equal("NEXT", error.transform.Find("ButtonGroup/ButtonText").GetComponent<Text>().text);
         TouchScreenKeyboard before = TouchScreenKeyboard.current;
