@@ -567,6 +567,7 @@ public class NetworkManager : MonoBehaviour
 
     public void OnChangeName(string sPlayerName)
     {
+        PlayerPrefs.SetString("player_name", sPlayerName);
         if (iAuthenticationLevel == 4)
         {
             SendData("9;" + sDuelID + sPlayerID + ";" + sPlayerName);

@@ -102,6 +102,7 @@ public class JobTests : GameTest
         NetworkManager.instance.OnResetLevel(2);
         Run(0.3f);
         Assert.Equal(new[] { "3;5;1;2;3;4;5", "4;5;2;1,2,3,4/5,6,7,8/0120/1,2", "9;5;ANNA", "5;5;1;4;ANNA:hi", "19;2" }, level.received.TakeLast(5));
+        Assert.Equal("ANNA", PlayerPrefs.GetString("player_name"));
     }
 
     [Fact]
