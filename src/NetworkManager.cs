@@ -14,10 +14,10 @@ public class NetworkManager : MonoBehaviour
     // NETWORK VARIABLES
     private volatile System.Net.Sockets.Socket hClientSocket;
     /// <summary>
-    /// Each datagram is read into this one 128-byte buffer, so a packet longer than 128 bytes does
-    /// not arrive whole.
+    /// Each datagram is read into this one buffer, sized for the largest UDP datagram, so a long
+    /// level or rankings packet arrives whole.
     /// </summary>
-    private volatile byte[] hRecieveBuffer = new byte[128];
+    private volatile byte[] hRecieveBuffer = new byte[65536];
     private List<string> sReceivedStrings;
     private string sPlayerID;
     private string sDuelID;
@@ -221,9 +221,21 @@ public class NetworkManager : MonoBehaviour
                 }
             }
         }
+        catch (SocketException e) when (e.SocketErrorCode != SocketError.OperationAborted)
+        {
+            // A failed receive, such as "port unreachable" while the server is down, is armed
+            // again so that later packets still arrive. A closed socket is not.
+            try
+            {
+                hClientSocket.BeginReceive(hRecieveBuffer, 0, hRecieveBuffer.Length, SocketFlags.None, ReceiveUDPCallback, null);
+            }
+            catch
+            {
+            }
+        }
         catch
         {
-            // Errors here are ignored
+            // Other errors here, such as a closed socket, are ignored
         }
     }
 
@@ -237,9 +249,12 @@ public class NetworkManager : MonoBehaviour
                 // Encoding.ASCII turns characters outside ASCII into '?', so names and chat are
                 // sent with those replaced.
                 byte[] buf = Encoding.ASCII.GetBytes(text);
-                System.Net.Sockets.SocketAsyncEventArgs test = new SocketAsyncEventArgs();
-                test.SetBuffer(buf,0,buf.Length);
-                hClientSocket.SendAsync(test);
+                // Disposed at once; a send still pending releases it when it completes.
+                using (System.Net.Sockets.SocketAsyncEventArgs test = new SocketAsyncEventArgs())
+                {
+                    test.SetBuffer(buf,0,buf.Length);
+                    hClientSocket.SendAsync(test);
+                }
             }
         }
     }

@@ -52,12 +52,14 @@ public class JobTests : GameTest
     [Fact]
     public void PickSide_LoadsTheLevelAndGetsInGame()
     {
-        using Server server = new Server(1, 1);
         StartMenu();
         Press("Menu", "OnDemocracyButtonPressed");
         Assert.Equal(1, PlayerPrefs.GetInt("team"));
         Run(1f);
         Assert.Equal("(-800.0, 120.0, 0.0)", Position("DemocracyGroup"));
+        // The server comes up only after the first level request was refused.
+        Run(0.8f);
+        using Server server = new Server(1, 1);
         Assert.True(Run(3f, () => Application.loadedLevelName == "Level01"));
         Assert.True(Run(5f, () => GameplayManager.instance.iTurn > 0));
     }
@@ -75,6 +77,8 @@ public class JobTests : GameTest
         Assert.Equal(new[] { 1, 2, 3, 4, 5, 6, 7, 8, 0, 1, 2, 0, 1, 2, 3, 4 }, game.iWorldBuild.Concat(game.iEnemyPieces).Concat(game.iMap).Concat(game.iOnTheWay).Concat(game.iTankOrders));
         Assert.Equal(new[] { 0, 1, 0, 0, 0, 0, 0 }, game.iVotes);
         Assert.Equal("ANNA", game.sBestVoteName);
+        level.Send("3;3;9;4;5;0;1,2,3,4/5,6,7,8/" + new string('1', 120) + "/1,2;7;3;4");
+        Assert.True(Run(1f, () => game.iMap.Length == 120));
         Assert.True(Run(4f, () => Chats().Any(t => t.text.StartsWith("  democracy victories: 7"))));
     }
 
