@@ -108,16 +108,22 @@ public class ChatManager : MonoBehaviour {
 			
 			string[] split = message.Split(':');
 			
-			int team = iTeam;
+			int team;
 			int player_rank;
+			int text_parts = split.Length - 2;
 			
-			// Accepted format is rank:name:text with an optional fourth team field; fewer than
-			// three parts or an unparsable rank drops the message, and a message with more than
-			// four parts keeps the local team.
-			if (split.Length >= 3 && int.TryParse (split[0], out player_rank)
-				&& (split.Length != 4 || int.TryParse (split[3], out team))) {
+			// Accepted format is rank:name:text with an optional last team field, and the text keeps
+			// its own colons: a last part that is no number belongs to the text, with the local team.
+			// Fewer than three parts or an unparsable rank drops the message.
+			if (split.Length > 3 && int.TryParse (split[split.Length - 1], out team)) {
+				text_parts--;
+			} else {
+				team = iTeam;
+			}
+			
+			if (split.Length >= 3 && int.TryParse (split[0], out player_rank)) {
 				
-				OnChat (player_rank, split[1], split[2], team);
+				OnChat (player_rank, split[1], string.Join (":", split, 2, text_parts), team);
 			}
 		}
 	}

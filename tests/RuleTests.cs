@@ -12,12 +12,12 @@ public class RuleTests : GameTest
     {
         using FakeServer level = new FakeServer(34333, Handshake);
         StartLevel(level);
-        foreach (string chat in new[] { "5;10:BOB:three", "5;10:BOB:five:x:y", "5;x:BOB:bad", "5;BOB:bad", "5;10:BOB:bad:x", "5;0:BOB:guest:2" })
+        foreach (string chat in new[] { "5;10:BOB:three", "5;10:BOB:five:x:y", "5;x:BOB:bad", "5;BOB:bad", "5;0:BOB:guest:2" })
             level.Send(chat);
         Run(0.5f);
         string[] texts = Chats().Select(t => t.text).ToArray();
         Assert.Contains("     <color=#808cb2>BOB</color>:  three<color=#b75f5e>  ///</color>", texts);
-        Assert.Contains("     <color=#808cb2>BOB</color>:  five<color=#b75f5e>  ///</color>", texts);
+        Assert.Contains("     <color=#808cb2>BOB</color>:  five:x:y<color=#b75f5e>  ///</color>", texts);
         Assert.DoesNotContain(texts, t => t.Contains("bad"));
         Text guest = Chats().Single(t => t.text == "  guest<color=#b75f5e>  ///</color>");
         Assert.False(guest.gameObject.GetComponentInChildren<Image>().enabled);
