@@ -299,8 +299,8 @@ public class Menu : MonoBehaviour {
 		FreedomGroup.transform.localPosition = new Vector3(800.0f, -120.0f, 0.0f);
 		DemocracyGroup.transform.localPosition = new Vector3(-800.0f, 120.0f, 0.0f);
 
-		// Multiplies the current scale, so each call of Intro or ShortIntro shrinks or grows it
-		// again on top of the last.
+		// Multiplies the scene's scale once; ShortIntro, which may follow in the same scene, sets it
+		// from 1 so that it is not scaled twice.
 		FreedomGroup.transform.localScale = FreedomGroup.transform.localScale * scale_ratio;
 		DemocracyGroup.transform.localScale = DemocracyGroup.transform.localScale * scale_ratio;
 
@@ -365,8 +365,8 @@ public class Menu : MonoBehaviour {
 		FreedomGroup.transform.localPosition = new Vector3(800.0f, -120.0f, 0.0f);
 		DemocracyGroup.transform.localPosition = new Vector3(-800.0f, 120.0f, 0.0f);
 
-		FreedomGroup.transform.localScale = FreedomGroup.transform.localScale * scale_ratio;
-		DemocracyGroup.transform.localScale = DemocracyGroup.transform.localScale * scale_ratio;
+		FreedomGroup.transform.localScale = new Vector3(1.0f, 1.0f, 1.0f) * scale_ratio;
+		DemocracyGroup.transform.localScale = new Vector3(1.0f, 1.0f, 1.0f) * scale_ratio;
 
 		Vector3 OpenMenuGroupPosition = OpenMenuTarget.transform.localPosition;
 		Vector3 OpenMenuGroupOffscreenPosition = OpenMenuGroupPosition;
@@ -577,9 +577,8 @@ public class Menu : MonoBehaviour {
 		string friend_player_name = keyboard.text;
 		friend_player_name = StripUnallowedCharacters(friend_player_name);
 
-		// Only a finished entry of 3 to 8 characters starts a friend duel. A cancelled keyboard
-		// skips this branch, and then the too-short alert appears only when fewer than 4
-		// characters remain.
+		// Only a finished entry of 3 to 8 characters starts a friend duel, and only a finished
+		// shorter entry pops the too-short alert; a cancelled keyboard does neither.
 		if(keyboard.done && friend_player_name.Length > 2 && friend_player_name.Length < 9)
 		{
 			// Saved so the next friend duel opens the keyboard prefilled with this name.
@@ -597,7 +596,7 @@ public class Menu : MonoBehaviour {
 			NetworkManager.instance.OnSetFriendDuelPlayerName(friend_player_name);
 			NetworkManager.instance.OnRequestLevel();
 		}
-		else if(friend_player_name.Length < 4)
+		else if(keyboard.done && friend_player_name.Length < 4)
 			AlertManager.instance.PopAlert("Friend player name is too short!", 0);
 	}
 	
@@ -693,10 +692,6 @@ public class Menu : MonoBehaviour {
 	public void OnReceiveSocialBonusExp(int type)
 	{
 		int iCurrentExperience = GameplayManager.iPlayerExperience;
-		// Level is floor(sqrt(exp / 120)) clamped to 1..50; the division is integer, so 1000 exp
-		// gives 1000/120 = 8, sqrt 2.83, level 2. It is computed before the bonus is added, so the
-		// refresh message carries the level from the pre-bonus experience.
-		int iCurrentLevel = (int)Mathf.Clamp(Mathf.Floor(Mathf.Sqrt(iCurrentExperience  / 120)), 1.0f, 50.0f);
 
 		if(type == 0)
 		{
@@ -730,8 +725,10 @@ public class Menu : MonoBehaviour {
 		Preloader.AcceptManager();
 
 		GameplayManager.iPlayerExperience = iCurrentExperience;
-		// iCurrentLevel was taken before the bonus, so a bonus that crosses a level boundary is
-		// not reflected in this value.
+		// Level is floor(sqrt(exp / 120)) clamped to 1..50; the division is integer, so 1000 exp
+		// gives 1000/120 = 8, sqrt 2.83, level 2. It is taken after the bonus, so the refresh
+		// shows the level that the bonus reached.
+		int iCurrentLevel = (int)Mathf.Clamp(Mathf.Floor(Mathf.Sqrt(iCurrentExperience  / 120)), 1.0f, 50.0f);
 		GameObject.Find("MenuCanvas").SendMessage("OnRefreshPlayerData", iCurrentLevel);
 	}
 

@@ -156,7 +156,7 @@ public class JobTests : GameTest
         Assert.Equal(new[] { "Thanks! You've received 500 <color=#96f363>EXP</color>!" }, AlertTexts());
         Assert.Equal(620, PlayerPrefs.GetInt("player_experience"));
         Assert.Equal(new[] { 1, 0 }, new[] { PlayerPrefs.GetInt("posted_to_facebook"), PlayerPrefs.GetInt("posted_to_twitter") });
-        Assert.Equal("level 1", PanelText("PlayerLevelText"));
+        Assert.Equal("level 2", PanelText("PlayerLevelText"));
         Run(0.3f);
         Press("Menu", "OnFacebookButtonPressed");
         Assert.Single(Alerts());
