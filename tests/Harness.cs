@@ -54,6 +54,13 @@ public sealed class FakeServer : IDisposable
 
 public abstract class GameTest : IDisposable
 {
+    // A test blocks a pool thread while it runs frames, and so does the runner; the receive
+    // callbacks need free ones, which the pool doesn't add while the machine is busy.
+    static GameTest()
+    {
+        ThreadPool.SetMinThreads(8, 8);
+    }
+
     // Answers the lobby and the level handshake, as the server would at version 1, level 1.
     protected static string Handshake(string packet)
     {
