@@ -210,15 +210,16 @@ public class NetworkManager : MonoBehaviour
                 byte[] databuf = new byte[inlength];
                 Buffer.BlockCopy(hRecieveBuffer, 0, databuf, 0, inlength);
 
-                // Reassign
-                hClientSocket.BeginReceive(hRecieveBuffer, 0, hRecieveBuffer.Length, SocketFlags.None, ReceiveUDPCallback, null);
-
                 // Datagrams that arrive while bConnected is false are read but dropped.
                 if (bConnected)
                 {
                     // Save data
                     sReceivedStrings.Add(Encoding.Default.GetString(databuf));
                 }
+
+                // Reassign, after the save: a datagram already waiting completes the new receive at
+                // once, in a nested call on this thread, which would otherwise save it first.
+                hClientSocket.BeginReceive(hRecieveBuffer, 0, hRecieveBuffer.Length, SocketFlags.None, ReceiveUDPCallback, null);
             }
         }
         catch (SocketException e) when (e.SocketErrorCode != SocketError.OperationAborted)

@@ -79,6 +79,14 @@ public class JobTests : GameTest
         Assert.Equal("ANNA", game.sBestVoteName);
         level.Send("3;3;9;4;5;0;1,2,3,4/5,6,7,8/" + new string('1', 120) + "/1,2;7;3;4");
         Assert.True(Run(1f, () => game.iMap.Length == 120));
+        // Packets that wait while the client is busy keep their order: the later turn stays.
+        lock (NetworkManager.instance)
+        {
+            level.Send("3;4;9;4;5;0;;7;3;4");
+            level.Send("3;5;9;4;5;0;;7;3;4");
+            System.Threading.Thread.Sleep(100);
+        }
+        Assert.True(Run(1f, () => game.iTurn == 5));
         Assert.True(Run(4f, () => Chats().Any(t => t.text.StartsWith("  democracy victories: 7"))));
     }
 
