@@ -665,7 +665,7 @@ public class Menu : MonoBehaviour {
 	/// If the version check fails before the intro finishes, buttons are enabled and the short
 	/// intro is run so the menu is usable, then the lobby socket is reopened.
 	/// </summary>
-	public void GameNotUpDoDate()
+	public void GameNotUpToDate()
 	{
 		if(!bButtonsActive)
 		{

@@ -12,12 +12,12 @@ using System.Security.Cryptography;
 public class NetworkManager : MonoBehaviour
 {
     // NETWORK VARIABLES
-    private volatile System.Net.Sockets.Socket hClientSocket;
+    private volatile Socket hClientSocket;
     /// <summary>
     /// Each datagram is read into this one buffer, sized for the largest UDP datagram, so a long
     /// level or rankings packet arrives whole.
     /// </summary>
-    private volatile byte[] hRecieveBuffer = new byte[65536];
+    private volatile byte[] hReceiveBuffer = new byte[65536];
     private List<string> sReceivedStrings;
     private string sPlayerID;
     private string sDuelID;
@@ -99,8 +99,8 @@ public class NetworkManager : MonoBehaviour
         else if(duel == 1)
             hClientSocket.Connect(new IPEndPoint(IPAddress.Parse(sServerAddress), 34334));
 
-        // Assign recieve function
-        hClientSocket.BeginReceive(hRecieveBuffer, 0, hRecieveBuffer.Length, SocketFlags.None, ReceiveUDPCallback, null);
+        // Assign receive function
+        hClientSocket.BeginReceive(hReceiveBuffer, 0, hReceiveBuffer.Length, SocketFlags.None, ReceiveUDPCallback, null);
     }
 
     // Resends error packets in case (for example) the serve does not receive a packet
@@ -206,9 +206,9 @@ public class NetworkManager : MonoBehaviour
                     return;
                 }
                 // The data is copied out first because the BeginReceive below reuses
-                // hRecieveBuffer for the next datagram.
+                // hReceiveBuffer for the next datagram.
                 byte[] databuf = new byte[inlength];
-                Buffer.BlockCopy(hRecieveBuffer, 0, databuf, 0, inlength);
+                Buffer.BlockCopy(hReceiveBuffer, 0, databuf, 0, inlength);
 
                 // Datagrams that arrive while bConnected is false are read but dropped.
                 if (bConnected)
@@ -219,7 +219,7 @@ public class NetworkManager : MonoBehaviour
 
                 // Reassign, after the save: a datagram already waiting completes the new receive at
                 // once, in a nested call on this thread, which would otherwise save it first.
-                hClientSocket.BeginReceive(hRecieveBuffer, 0, hRecieveBuffer.Length, SocketFlags.None, ReceiveUDPCallback, null);
+                hClientSocket.BeginReceive(hReceiveBuffer, 0, hReceiveBuffer.Length, SocketFlags.None, ReceiveUDPCallback, null);
             }
         }
         catch (SocketException e) when (e.SocketErrorCode != SocketError.OperationAborted)
@@ -228,7 +228,7 @@ public class NetworkManager : MonoBehaviour
             // again so that later packets still arrive. A closed socket is not.
             try
             {
-                hClientSocket.BeginReceive(hRecieveBuffer, 0, hRecieveBuffer.Length, SocketFlags.None, ReceiveUDPCallback, null);
+                hClientSocket.BeginReceive(hReceiveBuffer, 0, hReceiveBuffer.Length, SocketFlags.None, ReceiveUDPCallback, null);
             }
             catch
             {
@@ -251,10 +251,10 @@ public class NetworkManager : MonoBehaviour
                 // sent with those replaced.
                 byte[] buf = Encoding.ASCII.GetBytes(text);
                 // Disposed at once; a send still pending releases it when it completes.
-                using (System.Net.Sockets.SocketAsyncEventArgs test = new SocketAsyncEventArgs())
+                using (SocketAsyncEventArgs send_args = new SocketAsyncEventArgs())
                 {
-                    test.SetBuffer(buf,0,buf.Length);
-                    hClientSocket.SendAsync(test);
+                    send_args.SetBuffer(buf,0,buf.Length);
+                    hClientSocket.SendAsync(send_args);
                 }
             }
         }
@@ -264,7 +264,7 @@ public class NetworkManager : MonoBehaviour
     private string GetSha(string text)
     {
         SHA1 sha1 = SHA1.Create();
-        Byte[] bytes = Encoding.ASCII.GetBytes(text); ;
+        Byte[] bytes = Encoding.ASCII.GetBytes(text);
         Byte[] encoded_bytes = sha1.ComputeHash(bytes);
         StringBuilder sb = new StringBuilder();
         for (int i = 0; i < encoded_bytes.Length; i++)
@@ -457,8 +457,8 @@ public class NetworkManager : MonoBehaviour
                         // The trailing comma separates the duel id from the player id in later
                         // packets.
                         sDuelID = stringResult[2] + ",";
-                        int chat_highest_authenticity_level = int.Parse(stringResult[3]);
-                        PlayerPrefs.SetInt("team", chat_highest_authenticity_level);
+                        int team = int.Parse(stringResult[3]);
+                        PlayerPrefs.SetInt("team", team);
                         Application.LoadLevel("Level0" + new_level);
                     }
                 }
@@ -533,7 +533,7 @@ public class NetworkManager : MonoBehaviour
         {
             if (menu != null)
             {
-                AlertManager.instance.PopAlert("Your game version is not up to date!", 1, "Menu", "GameNotUpDoDate");
+                AlertManager.instance.PopAlert("Your game version is not up to date!", 1, "Menu", "GameNotUpToDate");
             }
             else if (GameplayManager.instance != null)
             {
