@@ -82,8 +82,7 @@ public class Menu : MonoBehaviour {
 
 		// Balloons for unshared networks scale open at 6 s (Twitter 0.15 s later) and start
 		// closing 3.85 s and 3.7 s after that, so both begin hiding at about 9.85 and 10 s.
-		int bPostToFacebook = PlayerPrefs.GetInt("posted_to_facebook", 0);
-		if(bPostToFacebook == 0)
+		if(PlayerPrefs.GetInt("posted_to_facebook", 0) == 0)
 		{
 			// Y scale starts at 0 so the tween grows the balloon vertically from nothing.
 			FacebookBalloon.transform.localScale = new Vector3(1.0f, 0.0f, 1.0f);
@@ -94,8 +93,7 @@ public class Menu : MonoBehaviour {
 		else
 			FacebookBalloon.SetActive(false);
 
-		int bPostToTwitter = PlayerPrefs.GetInt("posted_to_twitter", 0);
-		if(bPostToTwitter == 0)
+		if(PlayerPrefs.GetInt("posted_to_twitter", 0) == 0)
 		{
 			TwitterBalloon.transform.localScale = new Vector3(1.0f, 0.0f, 1.0f);
 			iTween.ScaleTo(TwitterBalloon, iTween.Hash("delay", 6.15f, "scale", new Vector3(1.0f, 1.0f, 1.0f), "easetype", iTween.EaseType.easeOutSine, "time", 0.15f));
@@ -262,15 +260,15 @@ public class Menu : MonoBehaviour {
 	/// </summary>
 	public void SetPlayersCount(int team_1, int team_2)
 	{
-		string tracking = " players";
+		string suffix = " players";
 		if(team_1 == 1)
-			tracking = " player";
-		GameObject.Find("DemocracyPlayersText").GetComponent<Text>().text = "" + team_1 + tracking;
+			suffix = " player";
+		GameObject.Find("DemocracyPlayersText").GetComponent<Text>().text = "" + team_1 + suffix;
 
-		tracking = " players";
+		suffix = " players";
 		if(team_2 == 1)
-			tracking = " player";
-		GameObject.Find("FreedomPlayersText").GetComponent<Text>().text = "" + team_2 + tracking;
+			suffix = " player";
+		GameObject.Find("FreedomPlayersText").GetComponent<Text>().text = "" + team_2 + suffix;
 	}
 
 
@@ -545,12 +543,12 @@ public class Menu : MonoBehaviour {
 	IEnumerator OnFriendDuel()
 	{
 		yield return new WaitForSeconds(0.2f);
-		// The callback is located by this class's type name, so renaming OnDriendDuelPlayerName or
+		// The callback is located by this class's type name, so renaming OnFriendDuelPlayerName or
 		// the class breaks the NEXT button.
-		AlertManager.instance.PopAlert("Enter your friend's player name", "NEXT", 0, this.GetType().Name, "OnDriendDuelPlayerName");
+		AlertManager.instance.PopAlert("Enter your friend's player name", "NEXT", 0, this.GetType().Name, "OnFriendDuelPlayerName");
 	}
 
-	public void OnDriendDuelPlayerName()
+	public void OnFriendDuelPlayerName()
 	{
 		StartCoroutine("OpenGetPlayerNameKeyboard");
 	}
@@ -614,17 +612,17 @@ public class Menu : MonoBehaviour {
 	
 	/// <summary>
 	/// Returns the side UI to the marker positions, delayed 0.7 s, presumably to let the menu close
-	/// first. Despite the variable names these are on-screen positions.
+	/// first.
 	/// </summary>
 	public void CloseMenuButtonPressed()
 	{
-		Vector3 OpenMenuGroupOffscreenPosition = OpenMenuTarget.transform.localPosition;
-		Vector3 TwitterGroupOffscreenPosition = TwitterTarget.transform.localPosition;
-		Vector3 FacebookGroupOffscreenPosition = FacebookTarget.transform.localPosition;
+		Vector3 OpenMenuGroupPosition = OpenMenuTarget.transform.localPosition;
+		Vector3 TwitterGroupPosition = TwitterTarget.transform.localPosition;
+		Vector3 FacebookGroupPosition = FacebookTarget.transform.localPosition;
 		
-		iTween.MoveTo(OpenMenuGroup, iTween.Hash("delay", 0.7f, "islocal", true, "position", OpenMenuGroupOffscreenPosition, "easetype", iTween.EaseType.easeInCubic, "time", 0.15f));
-		iTween.MoveTo(TwitterGroup, iTween.Hash("delay", 0.7f, "islocal", true, "position", TwitterGroupOffscreenPosition, "easetype", iTween.EaseType.easeInCubic, "time", 0.15f));
-		iTween.MoveTo(FacebookGroup, iTween.Hash("delay", 0.7f, "islocal", true, "position", FacebookGroupOffscreenPosition, "easetype", iTween.EaseType.easeInCubic, "time", 0.15f));
+		iTween.MoveTo(OpenMenuGroup, iTween.Hash("delay", 0.7f, "islocal", true, "position", OpenMenuGroupPosition, "easetype", iTween.EaseType.easeInCubic, "time", 0.15f));
+		iTween.MoveTo(TwitterGroup, iTween.Hash("delay", 0.7f, "islocal", true, "position", TwitterGroupPosition, "easetype", iTween.EaseType.easeInCubic, "time", 0.15f));
+		iTween.MoveTo(FacebookGroup, iTween.Hash("delay", 0.7f, "islocal", true, "position", FacebookGroupPosition, "easetype", iTween.EaseType.easeInCubic, "time", 0.15f));
 		
 		iTween.MoveTo(StatusBar, iTween.Hash("delay", 0.7f, "islocal", true, "position", new Vector3(0, -350, 0), "easetype", iTween.EaseType.easeOutCubic, "time", 0.15f));
 		iTween.MoveTo(DuelMenu, iTween.Hash("delay", 0.7f, "islocal", true, "position", new Vector3(0, 295, 0), "easetype", iTween.EaseType.easeOutCubic, "time", 0.15f));
@@ -634,10 +632,9 @@ public class Menu : MonoBehaviour {
 	//Overlay flash ON on Image with custom flashing color
 	IEnumerator OnEnlightImage(Image targetImage, Color startColor, Color enlightColor)
 	{
-		Color normal_color = startColor;
 		targetImage.color = enlightColor;
 		yield return new WaitForSeconds(0.2f);
-		targetImage.color = normal_color;
+		targetImage.color = startColor;
 	}
 	
 	//Overlay flash ON on Image with custom flashing color
@@ -655,7 +652,7 @@ public class Menu : MonoBehaviour {
 	{	
 		float alpha = targetImage.color.a;
 		
-		targetImage.color = new Color(1.0f, 1.0f, 1.0f, Mathf.Clamp01(1.0f * alpha * 5.0f));
+		targetImage.color = new Color(1.0f, 1.0f, 1.0f, Mathf.Clamp01(alpha * 5.0f));
 		yield return new WaitForSeconds(0.2f);
 		targetImage.color = new Color(0.5f, 0.5f, 0.5f, alpha);
 	}

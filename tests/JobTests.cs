@@ -191,7 +191,7 @@ public class JobTests : GameTest
     {
         StartMenu();
         AlertManager.instance.PopAlert("Info", 0);
-        AlertManager.instance.PopAlert("Error", "NEXT", 1, "Menu", "OnDriendDuelPlayerName");
+        AlertManager.instance.PopAlert("Error", "NEXT", 1, "Menu", "OnFriendDuelPlayerName");
         PopAlert info = Alerts()[0], error = Alerts()[1];
         Assert.False(info.transform.Find("MainGroup/ErrorColorGroup").gameObject.activeSelf);
         Assert.Equal("OK", info.transform.Find("ButtonGroup/ButtonText").GetComponent<Text>().text);
