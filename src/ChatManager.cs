@@ -21,7 +21,7 @@ public class ChatManager : MonoBehaviour {
 		
 		ChatTexts = new List<RectTransform>();
 		sReceivedChats = new List<string>();
-		ChatStartTarget = transform.FindChild ("ChatStartTarget").GetComponent<Transform>();
+		ChatStartTarget = transform.FindChild ("ChatStartTarget");
 		
 		iTeam = PlayerPrefs.GetInt ("team");
 		
@@ -60,20 +60,20 @@ public class ChatManager : MonoBehaviour {
 			
 			RectTransform DestroyText = null;
 			
-			foreach (RectTransform Text in ChatTexts) {
+			foreach (RectTransform ChatText in ChatTexts) {
 				
-				Vector3 pos = Text.localPosition;
+				Vector3 pos = ChatText.localPosition;
 				
 				// A text leaves once its left edge, taken as x minus 0.4762 of its width, reaches
 				// x 1000; until then it moves right at 100 units per second.
-				if (Text.localPosition.x - Text.rect.width * 0.4762f < 1000f) {
+				if (ChatText.localPosition.x - ChatText.rect.width * 0.4762f < 1000f) {
 					
 					pos.x += Time.deltaTime * 100f;
-					Text.localPosition = pos;
+					ChatText.localPosition = pos;
 					
 				} else {
 					
-					DestroyText = Text;
+					DestroyText = ChatText;
 				}
 			}
 			
