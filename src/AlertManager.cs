@@ -18,14 +18,14 @@ public class AlertManager : MonoBehaviour {
 		PopAlert (text, "OK", type, string.Empty, string.Empty);
 	}
 
-	public void PopAlert (string text, int type, string receiverTag, string receiverEvent) {
-		PopAlert (text, "OK", type, receiverTag, receiverEvent);
+	public void PopAlert (string text, int type, string receiverName, string receiverEvent) {
+		PopAlert (text, "OK", type, receiverName, receiverEvent);
 	}
 
-	// The button closes the alert and sends receiverEvent to the object named receiverTag
-	public void PopAlert (string text, string confirmText, int type, string receiverTag, string receiverEvent) {
+	// The button closes the alert and sends receiverEvent to the object named receiverName
+	public void PopAlert (string text, string confirmText, int type, string receiverName, string receiverEvent) {
 		GameObject alert = (GameObject)Instantiate (Resources.Load ("PopAlert", typeof (GameObject)));
 		alert.transform.SetParent (transform, false);
-		alert.GetComponent<PopAlert> ().OnLaunch (text, confirmText, type, receiverTag, receiverEvent);
+		alert.GetComponent<PopAlert> ().OnLaunch (text, confirmText, type, receiverName, receiverEvent);
 	}
 }

@@ -9,11 +9,11 @@ public class PopAlert : MonoBehaviour
     private GameObject hMainGroup;
     private GameObject hButtonGroup;
 
-    private string sReceiverTag;
+    private string sReceiverName;
     private string sReceiverEvent;
 
     // Use this for initialization
-    public void OnLaunch(string mainText, string confirmText, int type, string receiverTag, string receiverEvent)
+    public void OnLaunch(string mainText, string confirmText, int type, string receiverName, string receiverEvent)
     {
         // Get references
         hFader = transform.FindChild("Fader").GetComponent<Image>();
@@ -26,7 +26,7 @@ public class PopAlert : MonoBehaviour
         hMainGroup.transform.localScale = new Vector3(1, 0, 1);
         hButtonGroup.transform.localScale = new Vector3(1, 0, 1);
 
-        sReceiverTag = receiverTag;
+        sReceiverName = receiverName;
         sReceiverEvent = receiverEvent;
 
         gameObject.transform.Find("MainGroup/MainText").GetComponent<Text>().text = mainText;
@@ -58,8 +58,8 @@ public class PopAlert : MonoBehaviour
     // Animate the slider bars
     private IEnumerator OnAnimateBars(Transform color_group)
     {
-        Transform alert_up_bar = color_group.Find("AlertUpBar").transform;
-        Transform alert_down_bar = color_group.Find("AlertDownBar").transform;
+        Transform alert_up_bar = color_group.Find("AlertUpBar");
+        Transform alert_down_bar = color_group.Find("AlertDownBar");
 
         Vector3 alert_up_bar_position = alert_up_bar.localPosition;
         Vector3 alert_down_bar_position = alert_down_bar.localPosition;
@@ -93,14 +93,14 @@ public class PopAlert : MonoBehaviour
 
     private void OnComplete()
     {
-        if (sReceiverTag.Length > 0 && sReceiverEvent.Length > 0)
+        if (sReceiverName.Length > 0 && sReceiverEvent.Length > 0)
         {
             // The receiver is looked up by object name. Nothing is sent when either string is
             // empty or no such object exists.
-            GameObject hReferenceObject = GameObject.Find(sReceiverTag);
-            if (hReferenceObject != null)
+            GameObject hReceiver = GameObject.Find(sReceiverName);
+            if (hReceiver != null)
             {
-                hReferenceObject.SendMessage(sReceiverEvent, false);
+                hReceiver.SendMessage(sReceiverEvent, false);
             }
         }
     }
